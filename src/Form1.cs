@@ -90,8 +90,8 @@ namespace E_SysLauncher
             };
             language.Click += delegate { settings.English = !settings.English; ApplyLanguage(); Save(); };
             launch.Click += delegate { Launch(); };
-            foreach (Profile profile in settings.Profiles) list.Controls.Add(NewRow(profile));
             ApplyLanguage();
+            foreach (Profile profile in settings.Profiles) list.Controls.Add(NewRow(profile));
         }
         int RowWidth { get { return list.ClientSize.Width - SystemInformation.VerticalScrollBarWidth; } }
         static string[] BatFiles(IDataObject data)
